@@ -93,6 +93,7 @@ namespace ASCOM.TitanTCS
         // variables
         protected PipeStream pipeStream;        // holds stream type. upto implementation 
         protected Action<BasicPipe> asyncReaderStart;   // sort of callback function
+        private Task lastWrite = Task.FromResult(0);
         internal FileLogger fl;
 
         public static int lenPacketHdr = 8; // = sizeof(PacketHdr)
@@ -124,7 +125,14 @@ namespace ASCOM.TitanTCS
             {
                 if (pipeStream != null)
                 {
-                    pipeStream.WaitForPipeDrain();
+                    try
+                    {
+                        pipeStream.WaitForPipeDrain();
+                    }
+                    catch (PlatformNotSupportedException)   // (Mono) wait for the last write instead
+                    {
+                        Task.WaitAny(new[] { lastWrite }, 1000);
+                    }
                     pipeStream.Close();
                     pipeStream.Dispose();
                     pipeStream = null;
@@ -196,7 +204,7 @@ namespace ASCOM.TitanTCS
 
             try
             {
-                return pipeStream.WriteAsync(bNew, 0, bNew.Length);
+                return lastWrite = pipeStream.WriteAsync(bNew, 0, bNew.Length);
             }
             catch (Exception exc)
             {
@@ -207,8 +215,11 @@ namespace ASCOM.TitanTCS
 
         protected void StartByteReaderAsync(Action<byte[]> packetReceived)     // packetReceived is function call back. sort of.
         {
-            if (pipeStream == null)
+            if (pipeStream == null)     // closed while handling the last packet
+            {
+                PipeClosed?.Invoke(this, EventArgs.Empty);
                 return;
+            }
 
             byte[] bHeader = new byte[lenPacketHdr];
 

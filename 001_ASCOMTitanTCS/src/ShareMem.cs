@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 
 namespace ASCOM.TitanTCS
@@ -53,9 +54,18 @@ namespace ASCOM.TitanTCS
         }
 
 
+        // a file in the temp folder for the port : a map over a file is seen by the other process too
         private string getfilename(string port)
         {
-            return port;
+            return Path.Combine(Path.GetTempPath(), "TitanTCS." + string.Join("_", port.Split(Path.GetInvalidFileNameChars())) + ".shm");
+        }
+
+        private static MemoryMappedFile MapFile(string filename, long size)
+        {
+            var stream = new FileStream(filename, size > 0 ? FileMode.OpenOrCreate : FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+            if (size > 0)
+                stream.SetLength(size);
+            return MemoryMappedFile.CreateFromFile(stream, null, size, MemoryMappedFileAccess.ReadWrite, null, HandleInheritability.None, false);
         }
 
         public void Create(string portname)
@@ -64,7 +74,7 @@ namespace ASCOM.TitanTCS
 
             try
             {
-                mmf = MemoryMappedFile.CreateOrOpen(filename, 2000);
+                mmf = MapFile(filename, 2000);
                 accessor = mmf.CreateViewAccessor();
 
                 // Init our structure:
@@ -87,7 +97,7 @@ namespace ASCOM.TitanTCS
 
             try
             {
-                mmf = MemoryMappedFile.OpenExisting(filename);
+                mmf = MapFile(filename, 0);
 
                 accessor = mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.ReadWrite);
             }

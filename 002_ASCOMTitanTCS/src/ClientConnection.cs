@@ -26,7 +26,7 @@ namespace ASCOM.TitanTCS
 		public ClientConnection( FileLogger fl )
 		{
 			this.fl = fl;
-			fl.WriteLine(LogType.debug, "ClientConnection::ClientConnection({0}, {1}, {2}, {3})", comPort, ".", TitanPipe.PipeName(), "****");
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::ClientConnection({0}, {1}, {2}, {3})", comPort, ".", TitanPipe.PipeName(), "****");
 			pipeClient = new ClientPool( fl, ".", TitanPipe.PipeName(), TitanPipe.AuthCode() );
 			pipeClient.DataReceived += DataReceivedEvent;
 			pipeClient.PipeClosed += PipeClosedEvent;
@@ -38,7 +38,7 @@ namespace ASCOM.TitanTCS
 
 		private uint WriteString(msgType type, string str)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::WriteString({0}, {1})", type, str);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::WriteString({0}, {1})", type, str);
 			if ( pipeClient != null ) {
 				SeqNo++;
 				if (SeqNo == 0) SeqNo = 1; // (0 is not valid value)
@@ -52,10 +52,10 @@ namespace ASCOM.TitanTCS
 
 		private void DataReceivedEvent(Object sender, PipeEventArgs e)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::DataReceivedEvent({0}, {1})", sender, e);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::DataReceivedEvent({0}, {1})", sender, e);
 			PacketHdr Hdr = e.Hdr;
 			string str = e.String;
-			if (Hdr.Type == msgType.msgInfo)
+			if (Hdr.Type == msgType.PortAssignAck)
 			{
 	            // If no errors, then we have a confirmation that the sever is able
                 // to open the serial port we are connecting to.
@@ -70,22 +70,22 @@ namespace ASCOM.TitanTCS
 
 		private void PipeClosedEvent(Object sender, EventArgs e)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::PipeClosedEvent({0}, {1})", sender, e);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::PipeClosedEvent({0}, {1})", sender, e);
 			SerialConnected = -1;
 		}
 
 		private void AuthenticatedEvent(object sender, EventArgs e)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::AuthenticatedEvent({0}, {1})", sender, e);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::AuthenticatedEvent({0}, {1})", sender, e);
 			ClientPipe cp = (ClientPipe)sender;
 			if (cp == null) return;
             // Tell the client which serial port we want to connect to
-			cp.WriteString( msgType.msgComPort, 0, comPort );
+			cp.WriteString( msgType.PortAssign, 0, comPort );
 		}
 
 		public bool Open(string PortName, int bps)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::Open({0}, {1})", PortName, bps);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Open({0}, {1})", PortName, bps);
 			Close();
 			comPort = PortName;
 			try
@@ -97,12 +97,12 @@ namespace ASCOM.TitanTCS
 					if( SerialConnected != 0) break; 
 					Thread.Sleep(2);
 				}
-				fl.WriteLine(LogType.debug, " => Success!");
+				fl.WriteLine(LogType.DEBUG, " => Success!");
 			}
 			catch (Exception ex)
 			{
 				Close();
-				fl.WriteLine(LogType.debug, " => Fail! : {0}", ex.ToString());
+				fl.WriteLine(LogType.DEBUG, " => Fail! : {0}", ex.ToString());
 			}
 
 			return _IsConnected;
@@ -110,7 +110,7 @@ namespace ASCOM.TitanTCS
 
 		public void Close()
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::Close()");
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Close()");
 
 			if (PollingTimer != null)
 			{
@@ -126,20 +126,20 @@ namespace ASCOM.TitanTCS
 
 		public uint SendCommand( msgType type, string outString )
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::SendCommand({0}, {1})", type, outString);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::SendCommand({0}, {1})", type, outString);
 			try
 			{
 				uint NewSeqNo = WriteString( type, outString );
 				if ( NewSeqNo > 0 ) 
 				{
-					fl.WriteLine(LogType.debug, " => Success!");
+					fl.WriteLine(LogType.DEBUG, " => Success!");
 					pipeClient.AddWait( NewSeqNo, outString );
 					return NewSeqNo;
 				}
 			}
 			catch (Exception ex)
 			{
-				fl.WriteLine(LogType.debug, " => Fail! : {0}", ex.ToString());
+				fl.WriteLine(LogType.DEBUG, " => Fail! : {0}", ex.ToString());
 				Close();
 			}
 			return 0;
@@ -156,17 +156,17 @@ namespace ASCOM.TitanTCS
 						result = false;
 					else if ( SerialConnected == 0 ) {
 						result = false;  // this happens sometimes just after connecting
-						fl.WriteLine(LogType.debug, "ClientConnection::_IsConnected() : SerialConnected ??? => {0}", SerialConnected);
+						fl.WriteLine(LogType.DEBUG, "ClientConnection::_IsConnected() : SerialConnected ??? => {0}", SerialConnected);
 					}
 				}
-				fl.WriteLine(LogType.debug, "ClientConnection::_IsConnected() => {0}", result);
+				fl.WriteLine(LogType.DEBUG, "ClientConnection::_IsConnected() => {0}", result);
 				return result;
 			}
 		}
 
 		public bool SendCommandWithResponse(string message, ref string sToken, ref string sInput, char delimeter, int minLen)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::SendCommandWithResponse({0}, {1}, {2}, {3}, {4})", message, sToken, sInput, delimeter, minLen);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::SendCommandWithResponse({0}, {1}, {2}, {3}, {4})", message, sToken, sInput, delimeter, minLen);
 			bool result = false;
 			var timer = new ElapseTick();
 			fl.WriteLine(LogType.elapse, "1 : start ");
@@ -175,7 +175,7 @@ namespace ASCOM.TitanTCS
 				try
 				{
 					fl.WriteLine(LogType.elapse, "2 : {0}ms  ", timer.ms2);
-					uint Seq = SendCommand( msgType.msgCommand, message );
+					uint Seq = SendCommand( msgType.CommandWithResponse, message );
 					fl.WriteLine(LogType.elapse, "3 : {0}ms  ", timer.ms2);
 					if ((Seq > 0) && WaitResponse(Seq) )
 					{
@@ -187,32 +187,32 @@ namespace ASCOM.TitanTCS
 				catch (Exception ex)
 				{
 					Close();
-					fl.WriteLine(LogType.info, "ClientConnection::SendCommandWithResponse({0}, {1}, {2}, {3}, {4}) => Fail!", message, sToken, sInput, delimeter, minLen);
-					fl.WriteLine(LogType.info, "  {0}", ex.ToString());
+					fl.WriteLine(LogType.Info, "ClientConnection::SendCommandWithResponse({0}, {1}, {2}, {3}, {4}) => Fail!", message, sToken, sInput, delimeter, minLen);
+					fl.WriteLine(LogType.Info, "  {0}", ex.ToString());
 				}
 			}
-			fl.WriteLine(LogType.debug, "6 : {0}ms, Tot : {1}ms  ", timer.ms2, timer.ms);
+			fl.WriteLine(LogType.DEBUG, "6 : {0}ms, Tot : {1}ms  ", timer.ms2, timer.ms);
 			return result;
 		}
 
 		private bool WaitResponse( uint SeqNo )
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::WaitResponse({0})", SeqNo);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::WaitResponse({0})", SeqNo);
 			if ( !_IsConnected ) return false;
 			for (int i = 0; i < ResponseTimeout; i++) {
 				if ( pipeClient.HasResponse( SeqNo ) ) {
-					fl.WriteLine(LogType.debug, " => true");
+					fl.WriteLine(LogType.DEBUG, " => true");
 					return true;
 				}
 				Thread.Sleep(1);
 			}
-			fl.WriteLine(LogType.debug, " => false");
+			fl.WriteLine(LogType.DEBUG, " => false");
 			return false;
 		}
 
 		private bool GetToken(uint SeqNo, ref string sToken, ref string sInput, char delimeter, int minLen)
     	{
-			fl.WriteLine(LogType.debug, "ClientConnection::GetToken({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::GetToken({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
 			sInput = pipeClient.PopResponse( SeqNo );
 			fl.WriteLine(LogType.response, sInput);
       		if( delimeter > 0 )
@@ -220,17 +220,17 @@ namespace ASCOM.TitanTCS
 				int len = sInput.LastIndexOf(delimeter);
 				if (len <= 0)
 				{
-					fl.WriteLine(LogType.debug, " => true ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
+					fl.WriteLine(LogType.DEBUG, " => true ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
 					return false;
 				}
 				sToken = sInput.Substring(0, len);
       		}
       		if (sToken.Length < minLen)
       		{
-				fl.WriteLine(LogType.debug, " => false ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
+				fl.WriteLine(LogType.DEBUG, " => false ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
 				return false;
 			}
-			fl.WriteLine(LogType.debug, " => true ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
+			fl.WriteLine(LogType.DEBUG, " => true ({0}, {1}, {2}, {3}, {4})", SeqNo, sToken, sInput, delimeter, minLen);
 			return true;
 		}
 
@@ -251,7 +251,7 @@ namespace ASCOM.TitanTCS
 				double deg = MyUtil.GetDecVal_DMS(sToken, ref res) / 3600.0;
 				if (res) result = deg;
 			}
-			fl.WriteLine(LogType.debug, "ClientConnection::Query_Declination() '{0}' => {1}, {2} ms, result {3}"
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_Declination() '{0}' => {1}, {2} ms, result {3}"
 				, sInput, utilities.DegreesToDMS(result, ":", ":", ""), time.ms, res.ToString());
 
 			return res;
@@ -266,7 +266,7 @@ namespace ASCOM.TitanTCS
 				double deg = MyUtil.GetRaVal_HMS(sToken, ref res) / 3600.0;
 				if (res) result = deg;
 			}
-			fl.WriteLine(LogType.debug, "ClientConnection::Query_RightAscension Get - '{0}' => {1}, {2} ms, result {3}"
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_RightAscension Get - '{0}' => {1}, {2} ms, result {3}"
 				, sInput, utilities.DegreesToDMS(result, ":", ":", ""), time.ms, res.ToString());
 
 			return res;
@@ -282,7 +282,7 @@ namespace ASCOM.TitanTCS
 				int decimaldegrees = MyUtil.GetDegreeFromString(sToken, ref res);
 				if (res) result = decimaldegrees / 3600.0;
 			}
-			fl.WriteLine(LogType.debug, "ClientConnection::Query_Longitude() Get - '{0}' => {1}, {2} ms, result {3}"
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_Longitude() Get - '{0}' => {1}, {2} ms, result {3}"
 				, sInput, utilities.DegreesToDMS(result, ":", ":", ""), time.ms, res.ToString());
 
 			return res;
@@ -297,7 +297,7 @@ namespace ASCOM.TitanTCS
 			{ 
 				int decimaldegrees = MyUtil.GetDegreeFromString(sToken, ref res);
 				if (res) result = decimaldegrees / 3600.0;
-				fl.WriteLine(LogType.debug, "ClientConnection::Query_Latitude() Get - '{0}' => {1}, {2} ms, result {3}"
+				fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_Latitude() Get - '{0}' => {1}, {2} ms, result {3}"
 					, sInput, utilities.DegreesToDMS(result, ":", ":", ""), time.ms, res.ToString());
 			}
 
@@ -305,7 +305,7 @@ namespace ASCOM.TitanTCS
 		}
 		public bool Query_TimeZone(ref double result)
 		{
-			fl.WriteLine(LogType.debug, "ClientConnection::Query_TimeZone()");
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_TimeZone()");
 			var time = new ElapseTick();
 			bool res = false;
 			string sToken = "";
@@ -314,7 +314,7 @@ namespace ASCOM.TitanTCS
 			{
 				result = Convert.ToDouble( sToken, CultureInfo.InvariantCulture);
 				res = true;
-				fl.WriteLine(LogType.debug, "ClientConnection::Query_TimeZone() Get - '{0}' => {1}, {2} ms, result {3}"
+				fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_TimeZone() Get - '{0}' => {1}, {2} ms, result {3}"
 					, sInput, result,  time.ms, res.ToString());
 			}
 
@@ -323,7 +323,7 @@ namespace ASCOM.TitanTCS
 		public bool Query_String( string command, ref string result)
 		{
 
-			fl.WriteLine(LogType.debug, "ClientConnection::Query_String()");
+			fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_String()");
 			var time = new ElapseTick();
 			bool res = false;
 			string sToken = "";
@@ -332,7 +332,7 @@ namespace ASCOM.TitanTCS
 			{
 				result = sToken;
 				res = true;
-				fl.WriteLine(LogType.debug, "ClientConnection::Query_String() Get - '{0}' => {1}, {2} ms, result {3}"
+				fl.WriteLine(LogType.DEBUG, "ClientConnection::Query_String() Get - '{0}' => {1}, {2} ms, result {3}"
 					, sInput, result, time.ms, res.ToString());
 			}
 

@@ -389,7 +389,7 @@ namespace ASCOM.TitanTCS
             //현재 이동을 중단한다.
             string cmd = string.Format(":Q#");
             fl.WriteLine(LogType.VERBOSE, "Telescope::AbortSlew({0})", cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
 
         public AlignmentModes AlignmentMode
@@ -737,7 +737,7 @@ namespace ASCOM.TitanTCS
                 }
                 else if (serial != null)
                 {
-                    serial.Query_Declination(out declination);
+                    serial.Query_Declination(ref declination);
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::Declination Get => Query DEC {0}", declination);
                     return declination;
@@ -880,30 +880,30 @@ namespace ASCOM.TitanTCS
             {
                 if (Rate > 0)
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Me*{0}#", Rate)); // + 방향
+                    SendCommand(msgType.Command, string.Format(":Me*{0}#", Rate)); // + 방향
                 }
                 else if (Rate < 0)
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Mw*{0}#", -Rate)); // - 방향
+                    SendCommand(msgType.Command, string.Format(":Mw*{0}#", -Rate)); // - 방향
                 }
                 else
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Q#"));
+                    SendCommand(msgType.Command, string.Format(":Q#"));
                 }
             }
             else if (Axis == ASCOM.DeviceInterface.TelescopeAxes.axisSecondary) //DEC
             {
                 if (Rate > 0)
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Mn*{0}#", Rate)); // + 방향
+                    SendCommand(msgType.Command, string.Format(":Mn*{0}#", Rate)); // + 방향
                 }
                 else if (Rate < 0)
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Ms*{0}#", -Rate)); // - 방향
+                    SendCommand(msgType.Command, string.Format(":Ms*{0}#", -Rate)); // - 방향
                 }
                 else
                 {
-                    SendCommand(msgType.MSG_MM, string.Format(":Q#"));
+                    SendCommand(msgType.Command, string.Format(":Q#"));
                 }
             }
             else
@@ -916,7 +916,7 @@ namespace ASCOM.TitanTCS
         {
             string cmd = string.Format("#:hP1#");
             fl.WriteLine(LogType.VERBOSE, "Telescope::Park() => {0}", cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
 
         public void PulseGuide(ASCOM.DeviceInterface.GuideDirections Direction, int Duration)
@@ -959,7 +959,7 @@ namespace ASCOM.TitanTCS
                 return;
             }
 
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
 
         public double RightAscension
@@ -975,7 +975,7 @@ namespace ASCOM.TitanTCS
                 }
                 else if (serial != null)
                 {
-                    serial.Query_RightAscension(out rightAscension);
+                    serial.Query_RightAscension(ref rightAscension);
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::RightAscension Get => Query RA {0}", rightAscension);
                     return rightAscension;
@@ -1004,7 +1004,7 @@ namespace ASCOM.TitanTCS
         {
             string cmd = string.Format("#:hS#");
             fl.WriteLine(LogType.VERBOSE, "Telescope::SetPark", cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
             _LastSlewSentTime = DateTime.Now;
         }
 
@@ -1091,7 +1091,7 @@ namespace ASCOM.TitanTCS
                     string cmd = string.Format("#:St {0}#", DMS);
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::SiteLatitude() Set <= {0}, {1}", value, cmd);
-                    SendCommand(msgType.MSG_MM, cmd);
+                    SendCommand(msgType.Command, cmd);
                 }
             }
         }
@@ -1140,7 +1140,7 @@ namespace ASCOM.TitanTCS
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::SiteLongitude() Set <= {0} / {1}, {2}", value, longitude, cmd);
 
-                    SendCommand(msgType.MSG_MM, cmd);
+                    SendCommand(msgType.Command, cmd);
                 }
             }
         }
@@ -1186,7 +1186,7 @@ namespace ASCOM.TitanTCS
 
             string cmd = string.Format("#:Sz {0}#:Sa {1}#:MS#", strAzm, strAlt);
             fl.WriteLine(LogType.VERBOSE, "Telescope::SlewToAltAz({0}, {1}) => {2}", Azimuth, Altitude, cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
             _LastSlewSentTime = DateTime.Now;
         }
 
@@ -1221,7 +1221,7 @@ namespace ASCOM.TitanTCS
 
             string cmd = string.Format("#:Sr {0}#:Sd {1}#:MS#", RA, DEC);
             fl.WriteLine(LogType.VERBOSE, "Telescope::SlewToCoordinates({0}, {1}) => {2}", RightAscension, Declination, cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
             _LastSlewSentTime = DateTime.Now;
         }
 
@@ -1243,7 +1243,7 @@ namespace ASCOM.TitanTCS
 
             string cmd = "#:MS#";
 
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
 
             fl.WriteLine(LogType.VERBOSE, "Telescope::SlewToTarget() => {0}", cmd);
 
@@ -1329,7 +1329,7 @@ namespace ASCOM.TitanTCS
 
             string cmd = string.Format("#:Sz {0}#:Sa {1}#:CM#", strRA, strDEC);
             fl.WriteLine(LogType.VERBOSE, "Telescope::SyncToAltAz({0}, {1}) => {2}", Azimuth, Altitude, cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
 
         public void SyncToCoordinates(double RightAscension, double Declination)
@@ -1359,7 +1359,7 @@ namespace ASCOM.TitanTCS
             string cmd = string.Format("#:Sr {0}#:Sd {1}#:CM#", RA, DEC);
 
             fl.WriteLine(LogType.VERBOSE, "Telescope::SyncToCoordinates({0}, {1}) => {2}", RightAscension, Declination, cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
 
         public void SyncToTarget()
@@ -1373,7 +1373,7 @@ namespace ASCOM.TitanTCS
             }
             string cmd = "#:CM#";
             fl.WriteLine(LogType.VERBOSE, "Telescope::SyncToTarget() => {0}", cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
 
             fl.WriteLine(LogType.VERBOSE, "Telescope::SyncToTarget() => {0}", cmd);
         }
@@ -1399,7 +1399,7 @@ namespace ASCOM.TitanTCS
                     string cmd = string.Format("#:Sd {0}#", DEC);
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::TargetDeclination() Set <= {0} {1}", _TargetDeclination, cmd);
-                    SendCommand(msgType.MSG_MM, cmd);
+                    SendCommand(msgType.Command, cmd);
                 }
             }
         }
@@ -1424,7 +1424,7 @@ namespace ASCOM.TitanTCS
                     string cmd = string.Format("#:Sr {0}#", RA);
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::TargetRightAscension() Set <= {0} {1}", _TargetRightAscension, cmd);
-                    SendCommand(msgType.MSG_MM, cmd);
+                    SendCommand(msgType.Command, cmd);
                 }
             }
         }
@@ -1471,11 +1471,11 @@ namespace ASCOM.TitanTCS
 
                 if (_Tracking)
                 {
-                    SendCommand(msgType.MSG_MM, "#:\\t0#");
+                    SendCommand(msgType.Command, "#:\\t0#");
                 }
                 else
                 {
-                    SendCommand(msgType.MSG_MM, "#:\\t1#");
+                    SendCommand(msgType.Command, "#:\\t1#");
                 }
             }
         }
@@ -1549,8 +1549,8 @@ namespace ASCOM.TitanTCS
                     if (cmd.Length > 0)
                     {
                         share.Write(ref pubvar.info);
-                        SendCommand(msgType.MSG_MM, cmd);
-                        SendCommand(msgType.MSG_MM, ":\\?tr#"); //다시 읽어오고 
+                        SendCommand(msgType.Command, cmd);
+                        SendCommand(msgType.Command, ":\\?tr#"); //다시 읽어오고 
                     }
                 }
             }
@@ -1592,7 +1592,7 @@ namespace ASCOM.TitanTCS
 
                 fl.WriteLine(LogType.VERBOSE, "Telescope::UTCDate() Set <= {0}", sCmd0 + sCmd1 + sCmd2);
                 
-                SendCommand(msgType.MSG_MM, (sCmd0 + sCmd1 + sCmd2));
+                SendCommand(msgType.Command, (sCmd0 + sCmd1 + sCmd2));
             }
         }
 
@@ -1600,7 +1600,7 @@ namespace ASCOM.TitanTCS
         {
             string cmd = "#:hP0#";
             fl.WriteLine(LogType.VERBOSE, "Telescope::Unpark() => {0}", cmd);
-            SendCommand(msgType.MSG_MM, cmd);
+            SendCommand(msgType.Command, cmd);
         }
         #endregion
 

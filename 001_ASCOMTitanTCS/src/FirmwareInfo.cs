@@ -1,0 +1,7 @@
+namespace ASCOM.TitanTCS
+{
+    public class FirmwareInfo
+    {
+        public string Product = "", Version = "", Date = "", Time = "";
+    }
+}
