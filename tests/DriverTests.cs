@@ -44,7 +44,7 @@ namespace Tests
             Assert.True(Rig.Wait(() => !T.AtPark));
         }
 
-        public static void WriteProfile(string wifi, string ipAddr)
+        internal static void WriteProfile(string wifi, string ipAddr)
         {
             using (var profile = new Profile { DeviceType = "Telescope" })
             {
