@@ -118,6 +118,19 @@ namespace Tests
             Assert.Equal((flipped ? ra + 12 : ra) % 24, context.info.mount.RA, 2);
         }
 
+        // alt-az (1): azimuth 90 (west of south) and altitude 30 at latitude 37.5 => hour angle 4.3593 h, declination 17.721
+        [Fact]
+        public void ProcessSpare_PositionAltAz()
+        {
+            TcsContext context = Configured();
+            bool error = false;
+            context.ProcessSpare(string.Format("\x01*<P:{0},{1},1>\x02", Hex(90.0 / 360 * Steps), Hex(30.0 / 360 * Steps)), ref error);
+
+            Assert.Equal(PierSide.pierUnknown, context.info.mount.pierSide);
+            Assert.Equal(17.721, context.info.mount.DEC, 2);
+            Assert.Equal((Coord.LMST(-127) - 4.3593 + 24) % 24, context.info.mount.RA, 2);
+        }
+
         [Fact]
         public void ProcessSpare_StatusAndMessages()
         {

@@ -594,6 +594,8 @@ namespace ASCOM.TitanTCS
                     {
                         info.mount.FlippedFlag = false;
                         info.mount.pierSide = PierSide.pierUnknown;
+                        info.mount.RA = ra;
+                        info.mount.DEC = dec;
                     }
 
                     if (info.mount.MountType != 1)
