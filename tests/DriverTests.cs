@@ -161,6 +161,22 @@ namespace Tests
         }
 
         [Fact]
+        public void D3_ThePipeReportsAFailedConnectAndItsClose()
+        {
+            var pool = new ClientPool(new FileLogger("TitanTCS.Tests", LogType.Error, false), ".", "TitanTCS.NoServer", TitanPipe.AuthCode());
+            pool.Connect();     // no server on this pipe
+            Assert.False(pool._IsConnected);
+            Assert.False(pool.WriteString(msgType.Command, 1, "#:Q#"));
+
+            using (var client = new PipeClient())
+            {
+                Assert.True(client.Pool._IsConnected);
+                client.Pool.Close();     // its pending read fails: the pool still hears the pipe close
+                Assert.True(Rig.Wait(() => client.Closed));
+            }
+        }
+
+        [Fact]
         public void D4_Readouts()
         {
             double lst = T.SiderealTime;

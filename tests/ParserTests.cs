@@ -76,11 +76,11 @@ namespace Tests
             return (v < 0 ? "-" : "") + Math.Abs(v).ToString("X");
         }
 
-        static TcsContext Configured()
+        static TcsContext Configured(string firmware = "2.1.0")
         {
             var context = new TcsContext(new FileLogger("TitanTCS.Tests", LogType.Error, false));
             bool error = false;
-            context.ProcessSpare("\x01*<C:100000,100000,4B0,4B0,-6F9F0,20F58,-7E90,StandIn,2.1.0,Dec 18 2026,12:00:00,1>\x02", ref error);
+            context.ProcessSpare("\x01*<C:100000,100000,4B0,4B0,-6F9F0,20F58,-7E90,StandIn," + firmware + ",Dec 18 2026,12:00:00,1>\x02", ref error);
             Assert.False(error);
             return context;
         }
@@ -96,6 +96,13 @@ namespace Tests
             Assert.Equal(-9.0, context.TimeZone);
             Assert.Equal("2.1.0", context.FirmwareVersion);
             Assert.Equal(5.0, context.info.MaxDegSpeedRA());
+        }
+
+        // Open goes on with a firmware from 1.9.0: the config query takes it once its frame came
+        [Fact]
+        public void QueryConfig_TakesTheFirmwareOpenAccepts()
+        {
+            Assert.True(Configured("1.9.0").QueryConfig());
         }
 
         // hour angle and axis declination => pier side, flip and declination, for German (0) and fork (2) mounts

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
@@ -227,8 +228,10 @@ namespace ASCOM.TitanTCS
             {
                 ReadFullAsync(pipeStream, bHeader, 0, lenPacketHdr).ContinueWith(t =>
                 {
-                    var len = t.Result;
-                    if (len < lenPacketHdr)       // closed
+                    if (t.IsFaulted)    // the pipe was closed or broken while reading
+                        fl.WriteLine(LogType.Error, "BasicPipe:StartByteReaderAsync() : ERROR: {0}", t.Exception.InnerException.Message);
+                    var len = t.IsFaulted ? 0 : t.Result;
+                    if (len < lenPacketHdr)       // closed or failed
                     {
                         PipeClosed?.Invoke(this, EventArgs.Empty);
                         return;
@@ -248,8 +251,10 @@ namespace ASCOM.TitanTCS
 
                         ReadFullAsync(pipeStream, data, lenPacketHdr, hdrLen + 1).ContinueWith(t2 =>
                         {
-                            len = t2.Result;
-                            if (len < hdrLen + 1)       // closed
+                            if (t2.IsFaulted)
+                                fl.WriteLine(LogType.Error, "BasicPipe:StartByteReaderAsync() : ERROR: {0}", t2.Exception.InnerException.Message);
+                            len = t2.IsFaulted ? 0 : t2.Result;
+                            if (len < hdrLen + 1)       // closed or failed
                             {
                                 PipeClosed?.Invoke(this, EventArgs.Empty);
                                 return;
@@ -338,6 +343,7 @@ namespace ASCOM.TitanTCS
             catch (Exception exc)
             {
                 fl.WriteLine(LogType.API, "ClientPipe:Connect() : Error : {0}", exc.ToString());
+                throw;      // the pool drops a pipe that did not connect
             }
 
             // after connect
@@ -352,7 +358,7 @@ namespace ASCOM.TitanTCS
     /// </summary>
     public class ClientPool
     {
-        private Dictionary<string, ClientPipe> dictPipe = new Dictionary<string, ClientPipe>();
+        private ConcurrentDictionary<string, ClientPipe> dictPipe = new ConcurrentDictionary<string, ClientPipe>();     // a pipe is removed on its reader's thread
         private Dictionary<uint, string> dictWiatResponse = new Dictionary<uint, string>();
         private Dictionary<uint, string> dictResponse = new Dictionary<uint, string>();
 
@@ -466,7 +472,7 @@ namespace ASCOM.TitanTCS
                 if (connectedClient == null)
                     return false;
 
-                if (!dictPipe.ContainsValue(connectedClient))
+                if (!dictPipe.Values.Contains(connectedClient))
                     return false;
                 
                 return true;
@@ -487,7 +493,7 @@ namespace ASCOM.TitanTCS
 
             if (pipe != null)
             {
-                dictPipe.Add(tag, pipe);
+                dictPipe.TryAdd(tag, pipe);
 
                 // register delegates to be called from BasicPipe obj
                 pipe.PipeClosed += PipeClosedEvent;  //ClientPool.PipeClosedEvent delegate handler calls this after pipe is closed.
@@ -504,7 +510,7 @@ namespace ASCOM.TitanTCS
                 catch (Exception exc)
                 {
                     // remove the object that does not now is disconnected.
-                    dictPipe.Remove(tag);
+                    dictPipe.TryRemove(tag, out _);
                     connectedClient = null;
                     fl.WriteLine(LogType.API, "ClientPool:PortAssign() : Connection Fail! : {0}", exc.ToString());
                 }
@@ -514,9 +520,10 @@ namespace ASCOM.TitanTCS
 
         public bool WriteString(msgType type, uint seq,  string str)
         {
-            if (dictPipe.ContainsValue(connectedClient))
+            if (dictPipe.Values.Contains(connectedClient))
             {
-                connectedClient.WriteString(type, seq, str);
+                if (connectedClient.WriteString(type, seq, str) == null)     // not written
+                    return false;
                 fl.WriteLine(LogType.Command, str);
                 return true;
             }
@@ -628,7 +635,7 @@ namespace ASCOM.TitanTCS
                 if (connectedClient == pipe)
                     connectedClient = null;
 
-                dictPipe.Remove(tag);
+                dictPipe.TryRemove(tag, out _);
             }
             PipeClosed?.Invoke(sender, e);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Pipes;
 
@@ -16,7 +17,7 @@ namespace ASCOM.TitanTCS
     public class ServerPool
     {
         private Dictionary<string, TcsContext> dictSerial = new Dictionary<string, TcsContext>();
-        private Dictionary<string, ServerPipe> dictPipe = new Dictionary<string, ServerPipe>();
+        private ConcurrentDictionary<string, ServerPipe> dictPipe = new ConcurrentDictionary<string, ServerPipe>();     // a pipe is removed on its reader's thread
         private Dictionary<ServerPipe, string> dictPipePort = new Dictionary<ServerPipe, string>();
 
         private int pipeSeqNo = 0;
@@ -261,7 +262,7 @@ namespace ASCOM.TitanTCS
                 if (!dictPipePort.ContainsValue(port))
                     return;
 
-                foreach (var p in dictPipePort)
+                foreach (var p in new List<KeyValuePair<ServerPipe, string>>(dictPipePort))
                 {
                     if (p.Value == port)
                     {
@@ -274,11 +275,10 @@ namespace ASCOM.TitanTCS
                             if (item.Value == p.Key)
                             {
                                 item.Value.Close();
-                                dictPipe.Remove(item.Key);
+                                dictPipe.TryRemove(item.Key, out _);
                                 break;
                             }
                         }
-                        break;
                     }
                 }
             }
@@ -300,7 +300,7 @@ namespace ASCOM.TitanTCS
                 ServerPipe pipe = new ServerPipe(fl, isAscom, tag, PipeName,
                     p => p.StartPacketReaderAsync()       //ServerPipe.StartPacketReaderAsync delegate caller call this after pipe is connected
                 );
-                dictPipe.Add(tag, pipe);
+                dictPipe.TryAdd(tag, pipe);
 
                 // register delegates to be called from BasicPipe obj
                 pipe.Connected += ConnectedEvent;  //ServerPool.ConnectedEvent delegate handler calls this after pipe is connected.
@@ -454,7 +454,7 @@ namespace ASCOM.TitanTCS
             var tag = pipe.Tag;
             Closed?.Invoke(sender, e);
             UnregisterSerial(pipe);
-            dictPipe.Remove(tag);
+            dictPipe.TryRemove(tag, out _);
         }
     }
 }

@@ -114,6 +114,11 @@ namespace ASCOM.TitanTCS
 
         public void Close()
         {
+            if (accessor != null)
+            {
+                accessor.Dispose();
+                accessor = null;
+            }
             if (mmf != null)
             {
                 mmf.Dispose();

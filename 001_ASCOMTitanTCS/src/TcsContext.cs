@@ -214,7 +214,7 @@ namespace ASCOM.TitanTCS
             for (int i = 0; i < (500); i++)
             {
                 ReadPolling();
-                if (firmware.Version.CompareTo("2.0.0") > 0)
+                if (firmware.Version.CompareTo("1.9.0") >= 0)     // the config came, from a firmware that Open takes
                     return true;
                 SC.Sleep(2);
             }
@@ -814,7 +814,8 @@ namespace ASCOM.TitanTCS
         }
         public void QueryParkingAll()
         {
-            QueryParking(0);
+            for (int id = 0; id < parking.Length; id++)
+                QueryParking(id);
         }
         public void QueryParking(int id)
         {

@@ -112,6 +112,7 @@ namespace ASCOM.TitanTCS {
                     _socket.Send(bytes, 0, bytes.Length, System.Net.Sockets.SocketFlags.None);
                 } catch {
                     _socket.Close();
+                    throw;
                 }
             } else {
                 if (_serial == null) return;

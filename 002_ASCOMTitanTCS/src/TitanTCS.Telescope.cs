@@ -218,6 +218,8 @@ namespace ASCOM.TitanTCS
             utilities = null;
             astroUtilities.Dispose();
             astroUtilities = null;
+            serial.Close();
+            share.Close();
             serial = null;
         }
 
@@ -437,8 +439,8 @@ namespace ASCOM.TitanTCS
             get
             {
                 
-                Transform transform = new ASCOM.Astrometry.Transform.Transform();
-                Util util = new Util();
+                using (Transform transform = new ASCOM.Astrometry.Transform.Transform())
+                using (Util util = new Util())
                 {
                     transform.SiteLatitude = this.SiteLatitude;
                     transform.SiteLongitude = this.SiteLongitude;
@@ -519,8 +521,8 @@ namespace ASCOM.TitanTCS
         {
             get
             {
-                Transform transform = new ASCOM.Astrometry.Transform.Transform();
-                Util util = new Util();
+                using (Transform transform = new ASCOM.Astrometry.Transform.Transform())
+                using (Util util = new Util())
                 {
                     transform.SiteLatitude = this.SiteLatitude;
                     transform.SiteLongitude = this.SiteLongitude;

@@ -48,7 +48,7 @@ namespace ASCOM.Astrometry.NOVAS
 
 namespace ASCOM.Astrometry.Transform
 {
-    public class Transform
+    public class Transform : IDisposable
     {
         private double ra, dec;
 
@@ -85,6 +85,8 @@ namespace ASCOM.Astrometry.Transform
             double az = Math.Atan2(-Math.Cos(d) * Math.Sin(h), Math.Sin(d) * Math.Cos(p) - Math.Cos(d) * Math.Cos(h) * Math.Sin(p)) / r;
             return az < 0 ? az + 360 : az;
         }
+
+        public void Dispose() { }
     }
 }
 

@@ -133,9 +133,9 @@ namespace MountStandIn
                 if (c == ":GVT") return "12:00:00#";
                 if (c == ":GVN") return "2.1.0#";
                 if (c == ":GVP") return "StandIn#";
-                if (c == ":\\Ghh0") return parkHaSec + "#";
-                if (c == ":\\Ghd0") return parkDecSec + "#";
-                if (c == ":\\Ghn0") return "Park0#";
+                if (c.StartsWith(":\\Ghh")) return (c == ":\\Ghh0" ? parkHaSec : 0) + "#";     // slot 0 is set by :hS, 1 to 3 are empty
+                if (c.StartsWith(":\\Ghd")) return (c == ":\\Ghd0" ? parkDecSec : 0) + "#";
+                if (c.StartsWith(":\\Ghn")) return (c == ":\\Ghn0" ? "Park0" : "") + "#";
                 if (c == ":\\IC") return Frame("C", Hex(Steps), Hex(Steps), Hex(MaxSpeed), Hex(MaxSpeed), Hex(Sec(longitude)), Hex(Sec(latitude)), Hex(Sec(timeZone)), "StandIn", "2.1.0", "Dec 18 2026", "12:00:00", "1");
                 if (c == ":\\?tr") return Status();
                 if (c == ":MS" || c == ":CM")
