@@ -3,7 +3,6 @@ using ASCOM.Utilities;
 using System;
 using System.Globalization;
 using System.Threading;
-using SC = System.Threading.Thread;
 
 namespace ASCOM.TitanTCS
 {
@@ -97,7 +96,7 @@ namespace ASCOM.TitanTCS
 
                     Opened?.Invoke(this, EventArgs.Empty);
 
-                    SC.Sleep(100);
+                    Thread.Sleep(100);
 
                     fl.WriteLine(LogType.API, "TcsContext:Open() : Open 2");
 
@@ -105,7 +104,7 @@ namespace ASCOM.TitanTCS
 
                     fl.WriteLine(LogType.API, "TcsContext:Open() : Open 3");
 
-                    SC.Sleep(200);
+                    Thread.Sleep(200);
 
                     _InputString = "";
 
@@ -208,24 +207,22 @@ namespace ASCOM.TitanTCS
             fl.WriteLine(LogType.API, "TcsContext:QueryConfig()");
 
             ElapseTick sw = new ElapseTick();
-            bool sucess = false;
 
             SendCommand("#:\\IC#");
-            for (int i = 0; i < (500); i++)
+            for (int i = 0; i < 500; i++)
             {
                 ReadPolling();
                 if (firmware.Version.CompareTo("1.9.0") >= 0)     // the config came, from a firmware that Open takes
                     return true;
-                SC.Sleep(2);
+                Thread.Sleep(2);
             }
             fl.WriteLine(LogType.API, "TcsContext::QueryConfig() {0} ms", sw.ms);
-            return sucess;
+            return false;
         }
         public bool ParseAsync_Config(string sToken, ref bool bHasError)
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Config()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -251,7 +248,7 @@ namespace ASCOM.TitanTCS
                         info.obs.Latitude = (int)MyUtil.Hex2Long(tokens[5]);
 
                     if (tokens[6].Length > 0)
-                        info.obs.TimeZone = (double)MyUtil.Hex2Long(tokens[6]) / (double)3600;
+                        info.obs.TimeZone = MyUtil.Hex2Long(tokens[6]) / 3600.0;
 
                     if (tokens[7].Length > 0)
                         firmware.Product = tokens[7];
@@ -277,7 +274,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Config Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Config Exception : {0}, '{1}'", e.Message, sToken);
             }
             return haveResult;
         }
@@ -493,7 +490,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Location()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -505,7 +501,7 @@ namespace ASCOM.TitanTCS
                     if (tokens[1].Length > 0)
                         info.obs.Latitude = (int)MyUtil.Hex2Long(tokens[1]);
                     if (tokens[2].Length > 0)
-                        info.obs.TimeZone = (double)MyUtil.Hex2Long(tokens[2]) / (double)3600;
+                        info.obs.TimeZone = MyUtil.Hex2Long(tokens[2]) / 3600.0;
 
                     share.Write(ref info);
                     haveResult = true;
@@ -514,7 +510,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Location Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Location Exception : {0}, '{1}'", e.Message, sToken);
             }
 
             return haveResult;
@@ -523,7 +519,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Position()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -555,16 +550,16 @@ namespace ASCOM.TitanTCS
 
                     if (info.mount.MountType == 1)
                     {
-                        double alt = ((double)info.mount.PrimaryStep / (double)info.mountconfig.TotStepPrimary * 360);
-                        double az = ((double)info.mount.SecondaryStep / (double)info.mountconfig.TotStepSecondary * 360);
+                        double alt = (double)info.mount.PrimaryStep / info.mountconfig.TotStepPrimary * 360;
+                        double az = (double)info.mount.SecondaryStep / info.mountconfig.TotStepSecondary * 360;
                         AltAz2HaDec(az, alt, ref info.mount.oRA, ref info.mount.oDEC);
                         info.mount.oRA = Coord.RA2LHA(info.mount.oRA, lst);
                     }
                     else
                     {
-                        info.mount.oRA = ((double)info.mount.PrimaryStep / (double)info.mountconfig.TotStepPrimary * 24);
-                        info.mount.oDEC = ((double)info.mount.SecondaryStep / (double)info.mountconfig.TotStepSecondary * 360);
-                        info.mount.oHA = ((double)info.mount.Primary2Step / (double)info.mountconfig.TotStepPrimary * 24);
+                        info.mount.oRA = (double)info.mount.PrimaryStep / info.mountconfig.TotStepPrimary * 24;
+                        info.mount.oDEC = (double)info.mount.SecondaryStep / info.mountconfig.TotStepSecondary * 360;
+                        info.mount.oHA = (double)info.mount.Primary2Step / info.mountconfig.TotStepPrimary * 24;
                     }
 
                     double ra = info.mount.oRA;
@@ -612,7 +607,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Position Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Position Exception : {0}, '{1}'", e.Message, sToken);
             }
 
             return haveResult;
@@ -621,7 +616,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Target()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -640,7 +634,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Target Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Target Exception : {0}, '{1}'", e.Message, sToken);
             }
 
             return haveResult;
@@ -649,7 +643,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Timer()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -668,7 +661,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Timer Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Timer Exception : {0}, '{1}'", e.Message, sToken);
             }
 
             return haveResult;
@@ -692,7 +685,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Guide Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Guide Exception : {0}, '{1}'", e.Message, sToken);
             }
             return haveResult;
         }
@@ -700,7 +693,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Speed()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -721,7 +713,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Speed Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Speed Exception : {0}, '{1}'", e.Message, sToken);
             }
 
             return haveResult;
@@ -730,7 +722,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:ParseAsync_Status()");
 
-            ElapseTick sw = new ElapseTick();
             bool haveResult = false;
             try
             {
@@ -765,7 +756,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Status Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Status Exception : {0}, '{1}'", e.Message, sToken);
             }
             return haveResult;
         }
@@ -787,7 +778,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 bHasError = true;
-                fl.WriteLine(LogType.API, "ParseAsync_Message Exception : {0}, '{1}'", e.Message, sToken.ToString());
+                fl.WriteLine(LogType.API, "ParseAsync_Message Exception : {0}, '{1}'", e.Message, sToken);
             }
         }
         public bool QueryObservatory()
@@ -1071,7 +1062,7 @@ namespace ASCOM.TitanTCS
                             }
                         }
                     }
-                    SC.Sleep(2);
+                    Thread.Sleep(2);
                 }
             }
             catch (Exception e)
@@ -1140,7 +1131,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 Close();
-                fl.WriteLine(LogType.API, "ParseSpareInfo Exception : {0}, '{1}'", e.Message, token.ToString());
+                fl.WriteLine(LogType.API, "ParseSpareInfo Exception : {0}, '{1}'", e.Message, token);
             }
         }
         public void ProcessSpare(string SpareString, ref bool bHasError)
@@ -1218,7 +1209,7 @@ namespace ASCOM.TitanTCS
             catch (Exception e)
             {
                 Close();
-                fl.WriteLine(LogType.API, "ProcessSpare Exception : {0}, '{1}'", e.Message, SpareString.ToString());
+                fl.WriteLine(LogType.API, "ProcessSpare Exception : {0}, '{1}'", e.Message, SpareString);
             }
         }
         /// <summary>
@@ -1376,7 +1367,6 @@ namespace ASCOM.TitanTCS
         {
             fl.WriteLine(LogType.API, "TcsContext:Query_Number({0}, {1})", command, result);
 
-            ElapseTick sw = new ElapseTick();
             bool success = false;
             string sToken = "";
             string sInput = "";
