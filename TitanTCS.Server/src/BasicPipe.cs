@@ -63,20 +63,20 @@ namespace ASCOM.TitanTCS
             PacketHdr csh = new PacketHdr();
 
             // BIG Endian.
-            csh.sof = (byte)b[0];
+            csh.sof = b[0];
             csh.Type = (msgType)b[1];
 
-            csh.Length = (byte)b[2];
+            csh.Length = b[2];
             csh.Length *= 256;
-            csh.Length += (byte)b[3];
+            csh.Length += b[3];
 
-            csh.SeqNo = (byte)b[4];
+            csh.SeqNo = b[4];
             csh.SeqNo *= 256;
-            csh.SeqNo += (byte)b[5];
+            csh.SeqNo += b[5];
             csh.SeqNo *= 256;
-            csh.SeqNo += (byte)b[6];
+            csh.SeqNo += b[6];
             csh.SeqNo *= 256;
-            csh.SeqNo += (byte)b[7];
+            csh.SeqNo += b[7];
 
             return csh;
         }
@@ -97,7 +97,7 @@ namespace ASCOM.TitanTCS
         private Task lastWrite = Task.FromResult(0);
         internal FileLogger fl;
 
-        public static int lenPacketHdr = 8; // = sizeof(PacketHdr)
+        public static int lenPacketHdr = PacketHdr.Bytes;
 
         public string Tag { get; }    // assigned at construction time
         public bool _IsConnected { get; set; } = false;    // to be assigned by implementaion
@@ -359,7 +359,7 @@ namespace ASCOM.TitanTCS
     public class ClientPool
     {
         private ConcurrentDictionary<string, ClientPipe> dictPipe = new ConcurrentDictionary<string, ClientPipe>();     // a pipe is removed on its reader's thread
-        private Dictionary<uint, string> dictWiatResponse = new Dictionary<uint, string>();
+        private Dictionary<uint, string> dictWaitResponse = new Dictionary<uint, string>();
         private Dictionary<uint, string> dictResponse = new Dictionary<uint, string>();
 
         private int pipeSeqNo = 0;
@@ -384,7 +384,7 @@ namespace ASCOM.TitanTCS
             ServerName = serverName;
             PipeName = pipeName;
             AuthCode = authCode;
-            lockResponse = new object { };
+            lockResponse = new object();
 
             connectedClient = null;
         }
@@ -393,10 +393,10 @@ namespace ASCOM.TitanTCS
         {
             lock (lockResponse)
             {
-                if (!dictWiatResponse.ContainsKey(seqno))
-                    dictWiatResponse.Add(seqno, str);
+                if (!dictWaitResponse.ContainsKey(seqno))
+                    dictWaitResponse.Add(seqno, str);
                 else
-                    dictWiatResponse[seqno] = str;
+                    dictWaitResponse[seqno] = str;
             }
         }
         public bool IsWaiting(uint seqno)
@@ -404,7 +404,7 @@ namespace ASCOM.TitanTCS
             bool b;
             lock (lockResponse)
             {
-                b = dictWiatResponse.ContainsKey(seqno);
+                b = dictWaitResponse.ContainsKey(seqno);
             }
             return b;
         }
@@ -417,7 +417,7 @@ namespace ASCOM.TitanTCS
                     dictResponse.Add(seqno, str);
                 else
                     dictResponse[seqno] = str;
-                dictWiatResponse.Remove(seqno);
+                dictWaitResponse.Remove(seqno);
             }
         }
 

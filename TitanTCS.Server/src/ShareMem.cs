@@ -6,9 +6,9 @@ namespace ASCOM.TitanTCS
 {
     public struct TcsInfo
     {
-        public TitanTCS.ObservatoryInfo obs;
-        public TitanTCS.MountInfo mount;
-        public TitanTCS.MountConfig mountconfig;
+        public ObservatoryInfo obs;
+        public MountInfo mount;
+        public MountConfig mountconfig;
 
         public int BoardVersion;
 
@@ -107,7 +107,7 @@ namespace ASCOM.TitanTCS
             }
         }
 
-        public bool IsOpend()
+        public bool IsOpened()
         {
             return mmf != null;
         }
