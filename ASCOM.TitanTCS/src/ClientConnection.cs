@@ -6,7 +6,7 @@ namespace ASCOM.TitanTCS
 {
 	public class ClientConnection
 	{
-		#region Gloabal Variables
+		#region Global Variables
 
 		ASCOM.Utilities.Util utilities = new ASCOM.Utilities.Util();
 
@@ -19,7 +19,7 @@ namespace ASCOM.TitanTCS
 		private readonly object lockResponse;
 		string comPort = "";
 		FileLogger fl;
-		#endregion  Gloabal Variables
+		#endregion  Global Variables
 
 		#region ClassFunctions
 

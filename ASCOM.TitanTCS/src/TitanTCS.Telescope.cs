@@ -57,7 +57,7 @@ namespace ASCOM.TitanTCS
         private static DateTime _PulseGuidingStopDec = DateTime.Now;
         private static Int16 _SlewSettleTime = 3;
         private static DateTime _LastSlewSentTime = DateTime.Now - TimeSpan.FromSeconds(_SlewSettleTime);
-        private static DateTime _LastSlewtTime = _LastSlewSentTime;
+        private static DateTime _LastSlewTime = _LastSlewSentTime;
 
         ASCOM.Utilities.Util utilities;
         ASCOM.Astrometry.AstroUtils.AstroUtils astroUtilities;
@@ -389,7 +389,7 @@ namespace ASCOM.TitanTCS
             }
 
             //현재 이동을 중단한다.
-            string cmd = string.Format(":Q#");
+            string cmd = ":Q#";
             fl.WriteLine(LogType.VERBOSE, "Telescope::AbortSlew({0})", cmd);
             SendCommand(msgType.Command, cmd);
         }
@@ -452,10 +452,6 @@ namespace ASCOM.TitanTCS
                     {
                         transform.SetApparent(pubvar.info.mount.RA, pubvar.info.mount.DEC);
                         result = transform.ElevationTopocentric;
-                    }
-                    else
-                    {
-                        ClientConnection port = serial;
                     }
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::Altitude Get => {0}", result);
@@ -534,10 +530,6 @@ namespace ASCOM.TitanTCS
                     {
                         transform.SetApparent(pubvar.info.mount.RA, pubvar.info.mount.DEC);
                         result = transform.AzimuthTopocentric;
-                    }
-                    else
-                    {
-                        ClientConnection port = serial;
                     }
 
                     fl.WriteLine(LogType.VERBOSE, "Telescope::Azimuth Get => {0}", result);
@@ -789,9 +781,9 @@ namespace ASCOM.TitanTCS
         {
             get
             {
-                EquatorialCoordinateType cordinate = EquatorialCoordinateType.equTopocentric;
-                fl.WriteLine(LogType.VERBOSE, "Telescope::DeclinationRate() Get => {0}", cordinate.ToString());
-                return cordinate;
+                EquatorialCoordinateType coordinate = EquatorialCoordinateType.equTopocentric;
+                fl.WriteLine(LogType.VERBOSE, "Telescope::DeclinationRate() Get => {0}", coordinate.ToString());
+                return coordinate;
             }
         }
 
@@ -851,19 +843,19 @@ namespace ASCOM.TitanTCS
             get
             {
                 DateTime Now = DateTime.Now;
-                bool runing = false;
+                bool running = false;
 
                 if (_PulseGuidingStopRa > Now)
                 {
-                    runing = true;
+                    running = true;
                 }
                 else if (_PulseGuidingStopDec > Now)
                 {
-                    runing = true;
+                    running = true;
                 }
 
-                fl.WriteLine(LogType.VERBOSE, "Telescope::IsPulseGuiding() Get => {0}", runing.ToString());
-                return runing;
+                fl.WriteLine(LogType.VERBOSE, "Telescope::IsPulseGuiding() Get => {0}", running.ToString());
+                return running;
             }
         }
 
@@ -890,7 +882,7 @@ namespace ASCOM.TitanTCS
                 }
                 else
                 {
-                    SendCommand(msgType.Command, string.Format(":Q#"));
+                    SendCommand(msgType.Command, ":Q#");
                 }
             }
             else if (Axis == ASCOM.DeviceInterface.TelescopeAxes.axisSecondary) //DEC
@@ -905,7 +897,7 @@ namespace ASCOM.TitanTCS
                 }
                 else
                 {
-                    SendCommand(msgType.Command, string.Format(":Q#"));
+                    SendCommand(msgType.Command, ":Q#");
                 }
             }
             else
@@ -916,7 +908,7 @@ namespace ASCOM.TitanTCS
 
         public void Park()
         {
-            string cmd = string.Format("#:hP1#");
+            string cmd = "#:hP1#";
             fl.WriteLine(LogType.VERBOSE, "Telescope::Park() => {0}", cmd);
             SendCommand(msgType.Command, cmd);
         }
@@ -1004,7 +996,7 @@ namespace ASCOM.TitanTCS
 
         public void SetPark()
         {
-            string cmd = string.Format("#:hS#");
+            string cmd = "#:hS#";
             fl.WriteLine(LogType.VERBOSE, "Telescope::SetPark", cmd);
             SendCommand(msgType.Command, cmd);
             _LastSlewSentTime = DateTime.Now;
@@ -1278,7 +1270,7 @@ namespace ASCOM.TitanTCS
 
                 bool old_slewing = slewing;
                 if (slewing)
-                    _LastSlewtTime = DateTime.Now;
+                    _LastSlewTime = DateTime.Now;
 
                 if (!slewing)
                 {
@@ -1287,7 +1279,7 @@ namespace ASCOM.TitanTCS
                     {
                         slewing = true;
                     }
-                    else if (_LastSlewtTime + TimeSpan.FromSeconds(_SlewSettleTime) >= Now)
+                    else if (_LastSlewTime + TimeSpan.FromSeconds(_SlewSettleTime) >= Now)
                     {
                         slewing = true;
                     }
@@ -1710,11 +1702,11 @@ namespace ASCOM.TitanTCS
                 driverProfile.WriteValue(driverID, isWifi_ProfileName, isWifi.ToString());
                 if( isWifi )
                 {
-                    driverProfile.WriteValue(driverID, ipAddr_ProfileName, ipAddr.ToString());
+                    driverProfile.WriteValue(driverID, ipAddr_ProfileName, ipAddr);
                 }
                 else
                 {
-                    driverProfile.WriteValue(driverID, comPort_ProfileName, comPort.ToString());
+                    driverProfile.WriteValue(driverID, comPort_ProfileName, comPort);
                     driverProfile.WriteValue(driverID, Reconnect_ProfileName, comReconnect.ToString());
                 }
                 driverProfile.WriteValue(driverID, logType_ProfileName, logType.ToString());
