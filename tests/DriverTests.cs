@@ -98,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D1_SetupDialogSavesTheProfileOnOK()
+        public void SetupDialogSavesTheProfileOnOK()
         {
             WriteProfile("False", "10.0.0.1");
             WithSetupDialog(new Telescope(), form =>
@@ -113,7 +113,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D1_SetupDialogIsReadOnlyWhileConnected()
+        public void SetupDialogIsReadOnlyWhileConnected()
         {
             WithSetupDialog((Telescope)T, form =>
             {
@@ -125,7 +125,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D2_RegisterAndUnregisterInTheProfile()
+        public void RegisterAndUnregisterInTheProfile()
         {
             Telescope.RegisterASCOM(typeof(Telescope));
             Assert.Equal("DRANEVIO TitanTCS", ReadProfile(""));
@@ -135,7 +135,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D3_ConnectedDisconnectsAndConnectsAgain()
+        public void ConnectedDisconnectsAndConnectsAgain()
         {
             Assert.True(T.Connected);
             T.Connected = false;
@@ -145,7 +145,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D3_AnAddressCheckConfigRefusesDoesNotConnect()
+        public void AnAddressCheckConfigRefusesDoesNotConnect()
         {
             WriteProfile("True", "999.1.1.1");
             try
@@ -161,7 +161,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D3_ThePipeReportsAFailedConnectAndItsClose()
+        public void ThePipeReportsAFailedConnectAndItsClose()
         {
             var pool = new ClientPool(new FileLogger("TitanTCS.Tests", LogType.Error, false), ".", "TitanTCS.NoServer", TitanPipe.AuthCode());
             pool.Connect();     // no server on this pipe
@@ -177,7 +177,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D4_Readouts()
+        public void Readouts()
         {
             double lst = T.SiderealTime;
             MoveTo(lst, 20.0);     // on the meridian
@@ -200,7 +200,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D5_SlewAndSync()
+        public void SlewAndSync()
         {
             T.SlewToCoordinates(3.25, -15.5);
             Assert.True(T.Slewing);
@@ -226,7 +226,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D5_OutOfRangeValuesAreRefused()
+        public void OutOfRangeValuesAreRefused()
         {
             Assert.Throws<InvalidValueException>(() => T.SlewToCoordinates(24.5, 0.0));
             Assert.Throws<InvalidValueException>(() => T.SlewToCoordinates(1.0, 90.5));
@@ -237,7 +237,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D5_AParkedMountRefusesToMove()
+        public void AParkedMountRefusesToMove()
         {
             T.Park();
             Assert.True(Rig.Wait(() => T.AtPark));
@@ -250,7 +250,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D6_MoveAxisAndPulseGuide()
+        public void MoveAxisAndPulseGuide()
         {
             MoveTo(T.SiderealTime, 10.0);
             Assert.True(T.CanMoveAxis(TelescopeAxes.axisPrimary));
@@ -280,7 +280,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D7_SetParkParkAndUnpark()
+        public void SetParkParkAndUnpark()
         {
             double ra = (T.SiderealTime + 2) % 24;
             MoveTo(ra, 25.0);
@@ -298,7 +298,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D8_TrackingAndTrackingRate()
+        public void TrackingAndTrackingRate()
         {
             T.Tracking = false;
             double ra = T.RightAscension;
@@ -326,7 +326,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D9_SiteAndTime()
+        public void SiteAndTime()
         {
             try
             {
@@ -358,7 +358,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D10_IdentityCapabilitiesAndWhatIsNotImplemented()
+        public void IdentityCapabilitiesAndWhatIsNotImplemented()
         {
             Assert.Equal("DRANEVIO TitanTCS", T.Description);
             Assert.Equal("DRANEVIO TitanTCS", T.Name);

@@ -11,7 +11,7 @@ namespace Tests
         const string Port = "127.0.0.1";
 
         [Fact]
-        public void S1_StartListensAndLogsAtItsLevel()
+        public void StartListensAndLogsAtItsLevel()
         {
             TextWriter console = Console.Out;
             var captured = new StringWriter();
@@ -34,7 +34,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S2_PortAssignOpensTheMountLinkOrSaysItCannot()
+        public void PortAssignOpensTheMountLinkOrSaysItCannot()
         {
             using (var client = new PipeClient())
             using (var other = new PipeClient())
@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S3_RelaysCommandsEchoAndADroppedLink()
+        public void RelaysCommandsEchoAndADroppedLink()
         {
             using (var client = new PipeClient())
             {
@@ -72,7 +72,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S4_StatusFramesReachTheSharedRecord()
+        public void StatusFramesReachTheSharedRecord()
         {
             using (var client = new PipeClient())
             {
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S5_LastPipeReleasesTheLinkAndAClosedLinkDropsItsPipes()
+        public void LastPipeReleasesTheLinkAndAClosedLinkDropsItsPipes()
         {
             TcsContext link;
             using (var first = new PipeClient())
@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S6_DirectQueriesOnALink()
+        public void DirectQueriesOnALink()
         {
             Rig.Start();
             var link = new TcsContext(new FileLogger("TitanTCS.Tests", LogType.Error, false));
